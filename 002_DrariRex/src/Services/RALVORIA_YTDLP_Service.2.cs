@@ -10,7 +10,6 @@ using YoutubeExplode.Exceptions;
 using System.Windows;
 using YoutubeExplode.Common;
 using Google.Apis.YouTube.v3.Data;
-using Comment = YoutubeExplode.Videos.Comments.Comment;
 using YoutubeExplode.Channels;
 using DrariRex.Models;
 using YoutubeExplode;

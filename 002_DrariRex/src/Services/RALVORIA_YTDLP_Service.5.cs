@@ -7,7 +7,6 @@ using static System.Net.Mime.MediaTypeNames;
 using System.Data;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Google.Apis.YouTube.v3.Data;
-using PlaylistItem = Models.API.PlayList.Item;
 
 namespace DrariRex.Services;
 

@@ -60,14 +60,14 @@ namespace DrariRex.Views.Controls
             }
         }
         /// <summary>
-        /// Enabled for any non-null item whose simplified status is not Success; a finished
+        /// Enabled for any non-null item whose simplified status is not Downloaded; a finished
         /// download cannot be restarted from the row.
         /// </summary>
         private bool Command_StartStopDownloadForce_CanExecute(RALVORIA_FileDownloader_Download_Item item)
         {
             if (item == null) return false;
 
-            if (item.StatusSimplified != RALVORIA_FileDownloader_Download_Item.EStatus_Simple.Success)
+            if (item.StatusSimplified != RALVORIA_FileDownloader_Download_Item.EStatusSimplified.Downloaded)
                 return true;
 
             return false;
