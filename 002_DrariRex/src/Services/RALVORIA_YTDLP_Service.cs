@@ -271,8 +271,9 @@ namespace DrariRex.Services {
                 if (CheckPlaylist)//Automatycznie ignoruje playlistę jeżeli to nie jest właściwy ulr odnośnie pojedynczego video
                 {
                     // --flat-playlist lists playlist entries without resolving each one, and
-                    // --ignore-errors keeps a single bad entry from failing the whole list.
-                    arguments = "--flat-playlist --dump-single-json --ignore-errors " + QuoteArgument(videoURL);
+                    // --ignore-errors keeps a single bad entry from failing the whole list. A
+                    // search string is a ready argument list and goes to the tool as it was built.
+                    arguments = "--flat-playlist --dump-single-json --ignore-errors " + (Helpers.RALVORIA_Utils.IsUrl(videoURL) ? QuoteArgument(videoURL) : videoURL);
                     json = await Run_YTDLP(executionId, arguments, cancellationToken);
                     (videoInfo, listVideoInfo) = DeserializeVideoInfo_YTDL(json);
                 }

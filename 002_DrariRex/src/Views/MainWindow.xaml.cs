@@ -98,6 +98,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
             // Ustawiamy DataContext na MainWindow
             DataContext = this;
+            ContentRendered += (_, _) => CheckUserAgreesLicense();
             RALVORIA_GlobalLogger.Logger.Information("Aplikacja została uruchomiona: DrariRex v" + RALVORIA_Update_Service.GetCurrentVersion());
             // Fire-and-forget: exceptions inside the loop are caught there, and the loop ends when
             // the update service is cancelled in OnClosing.
