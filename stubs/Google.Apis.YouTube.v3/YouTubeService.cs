@@ -10,9 +10,6 @@ namespace Google.Apis.YouTube.v3
 {
     public class YouTubeService
     {
-        internal const string BaseUri = "https://www.googleapis.com/youtube/v3/";
-        internal static readonly HttpClient HttpClient = new HttpClient();
-
         public YouTubeService(BaseClientService.Initializer initializer)
         {
             Search = new SearchResource(initializer.ApiKey);
@@ -21,11 +18,29 @@ namespace Google.Apis.YouTube.v3
 
         public SearchResource Search { get; }
         public VideosResource Videos { get; }
+    }
 
-        internal static async Task<T> GetAsync<T>(string resource, string apiKey, params (string name, object? value)[] parameters)
+    /// <summary>
+    /// A list call on one resource of the API: its part and the key go with every request.
+    /// </summary>
+    public abstract class ListRequestBase
+    {
+        private const string BaseUri = "https://www.googleapis.com/youtube/v3/";
+        private static readonly HttpClient HttpClient = new HttpClient();
+        private readonly string _apiKey;
+        private readonly string _part;
+
+        protected ListRequestBase(string apiKey, string part)
+        {
+            _apiKey = apiKey;
+            _part = part;
+        }
+
+        protected async Task<T> GetAsync<T>(string resource, params (string name, object? value)[] parameters)
         {
             string query = string.Join("&", parameters.Where(p => p.value != null)
-                .Append((name: "key", value: (object?)apiKey))
+                .Append((name: "part", value: (object?)_part))
+                .Append((name: "key", value: (object?)_apiKey))
                 .Select(p => p.name + "=" + Uri.EscapeDataString(p.value!.ToString()!)));
             string json = await HttpClient.GetStringAsync(BaseUri + resource + "?" + query);
             return JsonConvert.DeserializeObject<T>(json)!;
@@ -40,22 +55,15 @@ namespace Google.Apis.YouTube.v3
 
         public ListRequest List(string part) => new ListRequest(_apiKey, part);
 
-        public class ListRequest
+        public class ListRequest : ListRequestBase
         {
-            private readonly string _apiKey;
-            private readonly string _part;
-
-            internal ListRequest(string apiKey, string part)
-            {
-                _apiKey = apiKey;
-                _part = part;
-            }
+            internal ListRequest(string apiKey, string part) : base(apiKey, part) { }
 
             public string? Q { get; set; }
             public long? MaxResults { get; set; }
 
             public Task<SearchListResponse> ExecuteAsync() =>
-                YouTubeService.GetAsync<SearchListResponse>("search", _apiKey, ("part", _part), ("q", Q), ("maxResults", MaxResults));
+                GetAsync<SearchListResponse>("search", ("q", Q), ("maxResults", MaxResults));
         }
     }
 
@@ -67,21 +75,14 @@ namespace Google.Apis.YouTube.v3
 
         public ListRequest List(string part) => new ListRequest(_apiKey, part);
 
-        public class ListRequest
+        public class ListRequest : ListRequestBase
         {
-            private readonly string _apiKey;
-            private readonly string _part;
-
-            internal ListRequest(string apiKey, string part)
-            {
-                _apiKey = apiKey;
-                _part = part;
-            }
+            internal ListRequest(string apiKey, string part) : base(apiKey, part) { }
 
             public string? Id { get; set; }
 
             public Task<VideoListResponse> ExecuteAsync() =>
-                YouTubeService.GetAsync<VideoListResponse>("videos", _apiKey, ("part", _part), ("id", Id));
+                GetAsync<VideoListResponse>("videos", ("id", Id));
         }
     }
 }
