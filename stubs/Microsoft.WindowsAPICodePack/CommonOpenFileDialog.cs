@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Dialogs, which NuGet doesn't serve here: only the
-// members DrariRex calls, handing the work on to WPF's own Microsoft.Win32 dialogs.
+// members DrariRex calls, handing the work on to WPF's own Microsoft.Win32 folder dialog.
 using Microsoft.Win32;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -17,24 +17,17 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public string? InitialDirectory { get; set; }
         public string FileName { get; private set; } = "";
 
+        /// <summary>
+        /// Both callers set IsFolderPicker, so this only picks a folder.
+        /// </summary>
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
-            {
-                OpenFolderDialog folderDialog = new OpenFolderDialog { InitialDirectory = InitialDirectory ?? "" };
-                if (folderDialog.ShowDialog() != true)
-                {
-                    return CommonFileDialogResult.Cancel;
-                }
-                FileName = folderDialog.FolderName;
-                return CommonFileDialogResult.Ok;
-            }
-            OpenFileDialog fileDialog = new OpenFileDialog { InitialDirectory = InitialDirectory ?? "" };
-            if (fileDialog.ShowDialog() != true)
+            OpenFolderDialog folderDialog = new OpenFolderDialog { InitialDirectory = InitialDirectory ?? "" };
+            if (folderDialog.ShowDialog() != true)
             {
                 return CommonFileDialogResult.Cancel;
             }
-            FileName = fileDialog.FileName;
+            FileName = folderDialog.FolderName;
             return CommonFileDialogResult.Ok;
         }
 

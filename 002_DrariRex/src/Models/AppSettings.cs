@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace DrariRex.Models;
 
 public class UISettings
@@ -9,13 +7,12 @@ public class UISettings
 
 /// <summary>
 /// Everything kept in settings.json. The cookie statistics are live state that running downloads
-/// report into, so they are not saved and a copy shares them.
+/// report into, so a copy shares them.
 /// </summary>
 public class AppSettings
 {
     public DownloadSettings Download { get; set; } = new DownloadSettings();
     public UISettings UI { get; set; } = new UISettings();
-    [JsonIgnore]
     public YTDLPCookiesSettings YTDLPCookies { get; set; } = new YTDLPCookiesSettings();
     public bool UserAgreesLicense { get; set; }
     public string UID { get; set; } = Guid.NewGuid().ToString();

@@ -409,6 +409,10 @@ namespace DrariRex.Services
                     {
                         item.Status = EStatus.ErrorCookieAuthenticationRequired;
                     }
+                    if (ex.InnerException is RALVORIA_CookieUsingException)
+                    {
+                        item.Status = EStatus.ErrorCookieUsing;
+                    }
                 }
                 else
                 {

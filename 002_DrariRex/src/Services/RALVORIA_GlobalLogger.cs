@@ -117,6 +117,7 @@ namespace DrariRex.Services
                 }
                 Console.WriteLine("Błąd podczas wysyłania pliku: " + ex.Message);
                 Logger.Error("SendFileLogToServer Exception: {Message}", ex.Message);
+                throw; // so the caller keeps a file that was not sent
             }
             finally
             {
