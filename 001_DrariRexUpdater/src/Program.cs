@@ -102,6 +102,9 @@ namespace DrariRex.Updater
                 VerifyUpdateFiles(updaterDir, newVersion, files);
 
                 LogMessage("Tworzenie kopii zapasowej plików...");
+                // Set before the moves, so that a failure partway through the backup restores the
+                // files already moved.
+                filesToUpdate = files.Where(f => f.toUpdate).ToList();
                 filesToUpdate = CreateBackup(backupDir, files, appDir);
 
                 LogMessage("Rozpoczęcie procesu aktualizacji plików...");
@@ -119,9 +122,8 @@ namespace DrariRex.Updater
             }
 
 
-            // filesToUpdate is set only once CreateBackup returns, so a failure during or before
-            // backup leaves it empty and nothing is restored. Files already moved into backup then
-            // stay there.
+            // filesToUpdate is set just before the backup, so a failure before it leaves it empty
+            // and nothing is restored, while a failure during or after it restores what was moved.
             if (!updateSuccessful && filesToUpdate.Any())
             {
                 try
@@ -257,9 +259,10 @@ namespace DrariRex.Updater
 
         private static void TryUnlockFile(string filePath)
         {
+            string copyPath = null;
             try
             {
-                string copyPath = Path.GetTempFileName();
+                copyPath = Path.GetTempFileName();
                 File.Copy(filePath, copyPath, overwrite: true);
                 File.Delete(filePath);
                 File.Move(copyPath, filePath);
@@ -268,6 +271,10 @@ namespace DrariRex.Updater
             catch (Exception ex)
             {
                 LogMessage($"Nie udało się odblokować {filePath}: {ex.Message}");
+                // The temporary copy goes while the original still stands; otherwise it is the
+                // only copy left.
+                if (copyPath != null && File.Exists(filePath))
+                    File.Delete(copyPath);
             }
         }
 
@@ -367,9 +374,9 @@ namespace DrariRex.Updater
 
             Directory.CreateDirectory(backupDir);
 
-            // One folder per run, named at second resolution, so two runs in the same second would
+            // One folder per run, named to the millisecond, so two runs in the same second don't
             // share it.
-            string backupVersionDir = Path.Combine(backupDir, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            string backupVersionDir = Path.Combine(backupDir, DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
 
             foreach (var file in filesToUpdate)
             {
@@ -425,7 +432,7 @@ namespace DrariRex.Updater
 
         static void RestoreBackup(string backupDir, List<FileUpdate> files, string appDir)
         {
-            // Picks the newest backup by name. The "yyyyMMdd_HHmmss" folder names sort lexically
+            // Picks the newest backup by name. The "yyyyMMdd_HHmmss_fff" folder names sort lexically
             // in time order, so this is the folder CreateBackup just made, provided no other
             // subfolder of backup sorts later.
             string latestBackup = Directory.GetDirectories(backupDir)

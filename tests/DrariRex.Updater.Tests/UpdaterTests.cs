@@ -169,6 +169,30 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void BackupFromAnEarlierRunInTheSameSecond_LeavesTheUpdateWhole()
+    {
+        Installed("a.txt", "old a");
+        Installed("b.txt", "old b");
+        Entry("a.txt", "new a");
+        Entry("b.txt", "new b");
+        // An earlier run's backup of b.txt, under each second-named folder this run could take.
+        DateTime now = DateTime.Now;
+        for (int s = -1; s < 60; s++)
+        {
+            string earlier = Path.Combine(_appDir, "backup", now.AddSeconds(s).ToString("yyyyMMdd_HHmmss"));
+            Directory.CreateDirectory(earlier);
+            File.WriteAllText(Path.Combine(earlier, "b.txt"), "earlier b");
+        }
+
+        var (exitCode, _) = RunUpdate();
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal("new a", Read("a.txt"));
+        Assert.Equal("new b", Read("b.txt"));
+        Assert.True(AppStarted());
+    }
+
+    [Fact]
     public void AppThatCannotStart_ExitsWith5()
     {
         File.Delete(_appExe);
