@@ -144,6 +144,8 @@ public partial class App : Application
     private void ShutdownAndRestart()
     {
         MessageBox.Show("A problem has occurred and the application needs to close.\n\nPlease make sure you are using the latest version of the application.\n\nThe application will now close.", "Unexpected Error", MessageBoxButton.OK, MessageBoxImage.Error);
-        Application.Current?.Shutdown();
+        // The AppDomain handler may run on a background thread, so Shutdown goes through the
+        // dispatcher.
+        Application.Current?.Dispatcher.Invoke(() => Application.Current.Shutdown());
     }
 }

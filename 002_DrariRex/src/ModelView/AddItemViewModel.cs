@@ -714,8 +714,8 @@ namespace DrariRex.ModelView
                 {
                     stream = item.SelectedStream_Audio;
                 }
-                //describe the audio of the chosen stream
-                if (stream != null)
+                //describe the audio of the chosen stream, unless the download is video only
+                if (stream != null && item.DownloadType != EDownloadType.Video)
                 {
                     if (extension == null)
                     {
@@ -993,6 +993,7 @@ namespace DrariRex.ModelView
             }
             catch (OperationCanceledException)
             {
+                throw; // the caller shows that the request was cancelled
             }
             catch (Exception ex)
             {

@@ -313,9 +313,10 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
             {
                 // Only forward progress clears the sticky error. An equal or lower value leaves it
                 // set.
-                if (_progress < value)
+                if (_progress < value && Status_OccurredError)
                 {
                     Status_OccurredError = false;
+                    OnPropertyChanged(nameof(StatusSimplified));
                 }
 
                 _progress = value;
@@ -456,8 +457,8 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
             }
         }
 
-        // This may overwrite an audio stream picked above. When both match, 2 is added twice, so
-        // the result can exceed 3.
+        // This may overwrite an audio stream picked above. When both match, the audio bit is set
+        // once, so the result stays within 3.
         if (LookingFor_AudioFormat != null)
         {
             if (FindAudio)
@@ -465,7 +466,7 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
                 SelectedStream_Audio = YouTubeVideoInfo!.Get_FindVideoStream(LookingFor_AudioFormat)!;
                 if (SelectedStream_Audio != null)
                 {
-                    retFont += 2;
+                    retFont |= 2;
                 }
             }
         }

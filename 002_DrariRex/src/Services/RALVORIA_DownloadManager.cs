@@ -304,7 +304,7 @@ namespace DrariRex.Services
         private async Task DownloadItemAsync(RALVORIA_FileDownloader_Download_Item item)
         {
             // na początek potrzebujemy miejsca docelowego
-            _currentDownloading_Counter++;
+            Interlocked.Increment(ref _currentDownloading_Counter);
 
             try
             {
@@ -317,7 +317,7 @@ namespace DrariRex.Services
             catch (Exception ex)
             {
                 item.Status = EStatus.ErrorDestDir;
-                _currentDownloading_Counter--;
+                Interlocked.Decrement(ref _currentDownloading_Counter);
                 RALVORIA_GlobalLogger.Logger.Error("DownloadItemAsync: {message}", ex.Message);
                 return;
             }
@@ -330,7 +330,7 @@ namespace DrariRex.Services
 
                 // A token local to this item, so stopping one item does not cancel the other
                 // running download.
-                var local_cancellationTokenSource = new CancellationTokenSource();
+                using var local_cancellationTokenSource = new CancellationTokenSource();
 
                 var task = RALVORIA_YTDLP_Service.DownloadVideo_YTDL(item, local_cancellationTokenSource.Token);
                 // Polls every 500 ms instead of awaiting, so a stop request on the item or the end
@@ -397,21 +397,25 @@ namespace DrariRex.Services
                             item.Status = EStatus.CanStart;
                         }
                     }
-                    if (ex.InnerException is RALVORIA_HttpForbiddenException)
+                    else if (ex.InnerException is RALVORIA_HttpForbiddenException)
                     {
                         item.Status = EStatus.Error403;
                     }
-                    if (ex.InnerException is RALVORIA_RequestedFormatIsNotAvailable)
+                    else if (ex.InnerException is RALVORIA_RequestedFormatIsNotAvailable)
                     {
                         item.Status = EStatus.ErrorRequestedFormatIsNotAvailable;
                     }
-                    if (ex.InnerException is RALVORIA_CookieAuthenticationRequiredException)
+                    else if (ex.InnerException is RALVORIA_CookieAuthenticationRequiredException)
                     {
                         item.Status = EStatus.ErrorCookieAuthenticationRequired;
                     }
-                    if (ex.InnerException is RALVORIA_CookieUsingException)
+                    else if (ex.InnerException is RALVORIA_CookieUsingException)
                     {
                         item.Status = EStatus.ErrorCookieUsing;
+                    }
+                    else
+                    {
+                        item.Status = EStatus.Error;
                     }
                 }
                 else
@@ -421,7 +425,7 @@ namespace DrariRex.Services
                 }
             }
 
-            _currentDownloading_Counter--;
+            Interlocked.Decrement(ref _currentDownloading_Counter);
         }
 
         /// <summary>
@@ -445,7 +449,7 @@ namespace DrariRex.Services
         /// </summary>
         private async Task RefreshItemAsync(RALVORIA_FileDownloader_Download_Item item)
         {
-            _currentDownloading_Counter++;
+            Interlocked.Increment(ref _currentDownloading_Counter);
 
             try
             {
@@ -497,7 +501,7 @@ namespace DrariRex.Services
                 }
             }
 
-            _currentDownloading_Counter--;
+            Interlocked.Decrement(ref _currentDownloading_Counter);
 
         }
 

@@ -60,8 +60,9 @@ namespace DrariRex.Services
 
         public static void StartLogSending()
         {
-            // First upload 12 minutes after configuring, then every 3 hours. Each call replaces
-            // the previous timer reference.
+            // First upload 12 minutes after configuring, then every 3 hours. Each call disposes
+            // and replaces the previous timer.
+            _timer?.Dispose();
             _timer = new Timer(async _ =>
             {
                 await SendLogsToServer();

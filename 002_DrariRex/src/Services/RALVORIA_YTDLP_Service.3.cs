@@ -53,9 +53,9 @@ namespace DrariRex.Services
                 {
                     RALVORIA_GlobalLogger.Logger.Error("DeserializeVideoInfo_YTDL Błąd parsowania danych wideo duration:{duration}, error: {error}", duration, ex.ToString());
                 }
-                // Keeps only hours, minutes and whole seconds, so fractions of a second are
+                // Keeps only days, hours, minutes and whole seconds, so fractions of a second are
                 // dropped. For example, a duration of "95.7" becomes 00:01:35.
-                convertedDuration = new(convertedDuration.Hours, convertedDuration.Minutes, convertedDuration.Seconds);
+                convertedDuration = new(convertedDuration.Days, convertedDuration.Hours, convertedDuration.Minutes, convertedDuration.Seconds);
 
                 videoInfo = new RALVORIA_VideoInfo
                 {
@@ -71,8 +71,8 @@ namespace DrariRex.Services
 
                 // Missing formats become an empty list, so the video ends up with no streams.
                 dynamic videoFormats = videoData.formats ?? new List<dynamic>();
-                // If reading the formats fails partway, the streams added so far are kept and
-                // processing moves on to the thumbnails.
+                // If reading the formats fails partway, the error is logged, the streams added so far
+                // are kept and processing moves on to the thumbnails.
                 try
                 {
                     if (videoFormats != null && videoFormats is System.Collections.IEnumerable)
@@ -93,7 +93,7 @@ namespace DrariRex.Services
 
                                 // The size is set only when the format reports one. Otherwise it
                                 // is estimated after the stream type is known.
-                                if (stream.GetType().GetProperty("filesize") != null && stream.filesize.HasValue)
+                                if (stream.filesize != null)
                                 {
                                     newStream.Size = new()
                                     {
@@ -228,9 +228,9 @@ namespace DrariRex.Services
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    ;
+                    RALVORIA_GlobalLogger.Logger.Error("DeserializeVideoInfo_YTDL Błąd parsowania formatów: {error}", ex.ToString());
                 }
 
                 dynamic thumbnails = videoData.thumbnails;

@@ -138,7 +138,7 @@ namespace DrariRex.Services
                 bool IsFoundedAudio = (item.DownloadType == EDownloadType.Video);
 
 
-                if (item.SelectedStream_Video != null || item.SelectedStream_Audio != null)
+                if ((item.SelectedStream_Video != null || item.SelectedStream_Audio != null) && videoInfoData.Streams != null)
                 {
 
                     foreach (var info in videoInfoData.Streams)
@@ -159,7 +159,7 @@ namespace DrariRex.Services
                         if (item.SelectedStream_Audio != null && item.SelectedStream_Audio == info)
                         {
                             RALVORIA_GlobalLogger.Logger
-                                .ForContext("@OldStream", item.SelectedStream_Video, true)
+                                .ForContext("@OldStream", item.SelectedStream_Audio, true)
                                 .ForContext("@NewStream", info, true)
                                 .Information(
                                 "RALVORIA_Refresh_SelectedItem_URL_YTDL {VideoWebPageURL} Founded Audio, OldStream: {@OldStream}, NewStream: {@NewStream}",
@@ -247,7 +247,9 @@ namespace DrariRex.Services
             if (!string.IsNullOrEmpty(Formats))
             {
                 // Dopasowanie formatu id_video+id_audio lub samego id
-                Match match = Regex.Match(Formats, @"^(?<id1>[\w-]+)(?:\+(?<id2>[\w-]+))?$");
+                // The ids end at the first space or line end, since the printed line goes on with
+                // the extension and bitrate.
+                Match match = Regex.Match(Formats, @"^(?<id1>[\w-]+)(?:\+(?<id2>[\w-]+))?(?:\s|$)");
 
                 if (match.Success)
                 {

@@ -297,13 +297,9 @@ internal static partial class RALVORIA_YTDLP_Service
     public static string? Get_YtDlpFormatOption(DownloadSettings settings)
     {
         var vidFormat = settings.DownloadFileFormat_Video.ToString().ToLower();
-        // In VideoAndAudio mode the audio ext filter reuses the video container. The audio setting
-        // is used only for Audio downloads.
-        var audFormat = vidFormat;
-        if (settings.DownloadType == EDownloadType.Audio)
-        {
-            audFormat = settings.DownloadFileFormat_Audio.ToString().ToLower();
-        }
+        // The audio ext filter takes the audio setting in VideoAndAudio mode too, since audio-only
+        // streams never carry a video container such as mp4.
+        var audFormat = settings.DownloadFileFormat_Audio.ToString().ToLower();
 
         var vidH = Get_VideoHeight(settings.DownloadVideoQuality);
         var vidHRL = Get_VideoHeight_RangeLower(settings.DownloadVideoQuality);

@@ -81,7 +81,7 @@ namespace DrariRex.Services {
             RALVORIA_GlobalLogger.Logger.Debug("[ID:{ExecutionId}] Run_YTDLP_Core starting with arguments: {arguments}", executionId, arguments);
 
             try {
-                var process = new Process {
+                using var process = new Process {
                     StartInfo = new ProcessStartInfo {
                         FileName = _youTubeDL_Path,
                         Arguments = arguments,

@@ -320,7 +320,7 @@ namespace DrariRex.Services
                             item.Progress = progressValue * 100;
                         };
 
-                        await _youTubeExplode.Videos.Streams.GetAsync(streamToDownload, cancellationToken);
+                        (await _youTubeExplode.Videos.Streams.GetAsync(streamToDownload, cancellationToken)).Dispose();
 
                         // Pobierz wideo do podanej ścieżki
                         await _youTubeExplode.Videos.Streams.DownloadAsync(streamToDownload, item.FileDest, progress, cancellationToken);
@@ -340,8 +340,9 @@ namespace DrariRex.Services
                 Console.WriteLine("Przerwano pobieranie pliku.");
                 throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                RALVORIA_GlobalLogger.Logger.Error("RALVORIA_DownloadVideo Exception: {message}", ex.Message);
                 return false;
             }
 

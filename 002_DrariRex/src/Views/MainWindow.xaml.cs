@@ -195,16 +195,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             Directory.CreateDirectory(saveDataPath);
         }
-        // Write errors are swallowed, so a failed save leaves the previous file, or none, in
-        // place.
+        // A failed save leaves the previous file, or none, in place, and is logged and shown.
         try
         {
             string json = JsonConvert.SerializeObject(this.List_DownloadItems);
             File.WriteAllText(List_DownloadItems_FileName, json);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // silent dont care
+            RALVORIA_GlobalLogger.Logger.Error("List_DownloadItems_SaveToFile: {message}", ex.Message);
+            MessageBox.Show(RALVORIA_LocalizationManager.GetFormattedString("AddItemView_ErrorOccurred", ex.Message));
         }
     }
 
@@ -232,9 +232,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     AddToList_DownloadItems(deserialized);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Silent dont care
+                // The unreadable file is kept as items.json.bak, since closing writes the list anew.
+                RALVORIA_GlobalLogger.Logger.Error("List_DownloadItems_LoadFromFile: {message}", ex.Message);
+                try
+                {
+                    File.Copy(List_DownloadItems_FileName, List_DownloadItems_FileName + ".bak", true);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }
@@ -605,11 +613,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 patterns.Add($@"^{nameEscaped}{extensionEscaped}\.part$");
                 patterns.Add($@"^{nameEscaped}{extensionEscaped}\.ytdl$");
                 // These broad patterns match any .part or .ytdl file starting with the name and a
-                // dot, covering format ids not stored on the item; they can also match other
-                // items' files sharing that prefix.
-                patterns.Add($@"^{nameEscaped}\..*\.part(-Frag\d+)?\.part$");
-                patterns.Add($@"^{nameEscaped}\..*\.part$");
-                patterns.Add($@"^{nameEscaped}\..*\.ytdl$");
+                // dot, covering format ids not stored on the item. They are left out while another
+                // item in the folder has a name starting that way, whose files they would match.
+                string namePrefix = System.IO.Path.GetFileNameWithoutExtension(fileName) + ".";
+                if (!List_DownloadItems.Any(other => string.Equals(other.FileDest_Dir, directory, StringComparison.OrdinalIgnoreCase)
+                    && (other.FileDest_FileName ?? "").StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase)))
+                {
+                    patterns.Add($@"^{nameEscaped}\..*\.part(-Frag\d+)?\.part$");
+                    patterns.Add($@"^{nameEscaped}\..*\.part$");
+                    patterns.Add($@"^{nameEscaped}\..*\.ytdl$");
+                }
 
                 foreach (var filePath in System.IO.Directory.GetFiles(directory))
                 {
