@@ -45,7 +45,7 @@ namespace DrariRex.Updater
 
             List<FileUpdate> filesToUpdate = new List<FileUpdate>();
             bool updateSuccessful = false;
-            bool appStarted = false;
+            bool appStartFailed = false;
             // Exit codes: 0 success, 1 bad arguments or early failure, 3 update failed, 4 restore
             // failed, 5 application did not start. A start failure overrides the earlier codes.
             int exitCode = 1; // Default to error
@@ -148,9 +148,7 @@ namespace DrariRex.Updater
             catch (Exception startEx)
             {
                 LogMessage($"KRYTYCZNY BŁĄD: Nie udało się uruchomić aplikacji: {startEx}");
-                // This flag is set when starting failed, despite its name. The summary below
-                // relies on that meaning.
-                appStarted = true;
+                appStartFailed = true;
                 exitCode = 5; // Nie udało się uruchomić aplikacji
 
                 try
@@ -166,7 +164,7 @@ namespace DrariRex.Updater
 
             try
             {
-                if (appStarted)
+                if (appStartFailed)
                 {
                     LogMessage("Uwaga: Nie udało się uruchomić aplikacji!");
                 }
@@ -221,9 +219,7 @@ namespace DrariRex.Updater
                 }
 
                 LogMessage($"Sprawdzanie blokady pliku: {file.path}");
-                // Non-short-circuit & is used, but both operands are plain bools so the result
-                // matches &&.
-                while (attempt < maxAttempts & locked)
+                while (attempt < maxAttempts && locked)
                 {
                     try
                     {
