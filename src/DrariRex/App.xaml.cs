@@ -68,9 +68,9 @@ public partial class App : Application
     {
         LogException(e.Exception, "DispatcherUnhandledException");
         // Marking it handled stops WPF's default crash path; the app then closes through
-        // ShutdownAndRestart instead.
+        // ShowErrorAndShutdown instead.
         e.Handled = true;
-        ShutdownAndRestart();
+        ShowErrorAndShutdown();
     }
 
     private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
@@ -87,7 +87,7 @@ public partial class App : Application
         LogException(e.ExceptionObject as Exception, "UnhandledException (AppDomain)", e.IsTerminating);
         // When IsTerminating is true the process ends regardless, so the message box may be the
         // last thing shown.
-        ShutdownAndRestart();
+        ShowErrorAndShutdown();
     }
 
     /// <summary>
@@ -138,10 +138,7 @@ public partial class App : Application
         }
     }
 
-    /// <summary>
-    /// Despite the name this only closes; nothing here starts the app again.
-    /// </summary>
-    private void ShutdownAndRestart()
+    private void ShowErrorAndShutdown()
     {
         MessageBox.Show("A problem has occurred and the application needs to close.\n\nPlease make sure you are using the latest version of the application.\n\nThe application will now close.", "Unexpected Error", MessageBoxButton.OK, MessageBoxImage.Error);
         // The AppDomain handler may run on a background thread, so Shutdown goes through the

@@ -414,7 +414,7 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
             return 0;
         }
 
-        int retFont = 0;
+        int foundFormats = 0;
 
         string? LookingFor_AVFormat = null;
         string? LookingFor_AudioFormat = null;
@@ -440,7 +440,7 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
                     SelectedStream_Video = YouTubeVideoInfo!.Get_FindVideoStream(LookingFor_AVFormat)!;
                     if (SelectedStream_Video != null)
                     {
-                        retFont += 1;
+                        foundFormats += 1;
                     }
                 }
             }
@@ -451,7 +451,7 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
                     SelectedStream_Audio = YouTubeVideoInfo!.Get_FindVideoStream(LookingFor_AVFormat)!;
                     if (SelectedStream_Audio != null)
                     {
-                        retFont += 2;
+                        foundFormats += 2;
                     }
                 }
             }
@@ -466,12 +466,12 @@ public class RALVORIA_FileDownloader_Download_Item : INotifyPropertyChanged
                 SelectedStream_Audio = YouTubeVideoInfo!.Get_FindVideoStream(LookingFor_AudioFormat)!;
                 if (SelectedStream_Audio != null)
                 {
-                    retFont |= 2;
+                    foundFormats |= 2;
                 }
             }
         }
 
-        return retFont;
+        return foundFormats;
     }
     #endregion
 

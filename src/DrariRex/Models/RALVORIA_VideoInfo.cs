@@ -139,10 +139,10 @@ public class RALVORIA_VideoInfo : INotifyPropertyChanged
         try
         {
             // Wyszukaj miniaturę odpowiedniej wielkości
-            RALVORIA_VideoThumbnail? thubnnailVideo = Get_VideoThumbnail(Thumbnail_MinWidth, Thumbnail_MinHeight);
-            if (thubnnailVideo != null)
+            RALVORIA_VideoThumbnail? thumbnailVideo = Get_VideoThumbnail(Thumbnail_MinWidth, Thumbnail_MinHeight);
+            if (thumbnailVideo != null)
             {
-                BitmapImage? bitmapImage = await RALVORIA_Utils.LoadImageFromUrl(thubnnailVideo.Url);
+                BitmapImage? bitmapImage = await RALVORIA_Utils.LoadImageFromUrl(thumbnailVideo.Url);
 
                 // Przypisz tylko poprawnie załadowaną grafikę
                 if (bitmapImage != null)

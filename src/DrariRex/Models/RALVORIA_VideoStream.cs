@@ -28,7 +28,7 @@ public class RALVORIA_VideoStream()
     {
         // Container and Size are dereferenced without a null check, so Container must be set
         // before calling this.
-        string retFont = StreamType_string() + ", " + Container.ToString() + ", " + Size.ToString();
+        string text = StreamType_string() + ", " + Container.ToString() + ", " + Size.ToString();
 
         // The total bitrate is shown only when neither the video nor the audio bitrate is known,
         // to avoid listing a rate twice.
@@ -39,16 +39,16 @@ public class RALVORIA_VideoStream()
         {
             if (tbr?.BitsPerSecond > 0)
             {
-                retFont += ", TBR:" + tbr.ToString();
+                text += ", TBR:" + tbr.ToString();
             }
         }
 
         if (HasVideo())
         {
-            retFont += ", Video:" + VideoQuality.ToString() + ", " + VideoResolution.ToString();
+            text += ", Video:" + VideoQuality.ToString() + ", " + VideoResolution.ToString();
             if (vbr?.BitsPerSecond > 0)
             {
-                retFont += ", " + vbr.ToString();
+                text += ", " + vbr.ToString();
             }
         }
 
@@ -56,11 +56,11 @@ public class RALVORIA_VideoStream()
         {
             if (abr?.BitsPerSecond > 0)
             {
-                retFont += ", Audio:" + abr.ToString();
+                text += ", Audio:" + abr.ToString();
             }
         }
 
-        return retFont;
+        return text;
     }
 
     public string StreamType_string()
@@ -141,8 +141,8 @@ public class RALVORIA_VideoStream()
         // Konwertuj Height na jakość wideo
         foreach (EDownloadVideoQuality videoQuality in Enum.GetValues(typeof(EDownloadVideoQuality)))
         {
-            int videoQuality_bitrate = RALVORIA_YTDLP_Service.Get_VideoHeight_RangeUpper(videoQuality);
-            if (VideoResolution.Height < videoQuality_bitrate)
+            int videoQuality_height = RALVORIA_YTDLP_Service.Get_VideoHeight_RangeUpper(videoQuality);
+            if (VideoResolution.Height < videoQuality_height)
             {
                 return videoQuality;
             }

@@ -120,7 +120,7 @@ namespace DrariRex.Services
         public static async Task<bool> Refresh_SelectedItem_URL_YTDL(RALVORIA_FileDownloader_Download_Item item, CancellationToken cancellationToken)
         {
             RALVORIA_GlobalLogger.Logger.Information("RALVORIA_Refresh_SelectedItem_URL_YTDL {VideoWebPageURL}", item.YouTubeVideoInfo.VideoWebPageURL);
-            var (videoInfoData, StreamsList, output) = await Get_VideoInfo_YTDL(item.YouTubeVideoInfo.VideoWebPageURL, cancellationToken, false);
+            var (videoInfoData, _, output) = await Get_VideoInfo_YTDL(item.YouTubeVideoInfo.VideoWebPageURL, cancellationToken, false);
 
             if (videoInfoData != null)
             {
@@ -134,8 +134,8 @@ namespace DrariRex.Services
                 // For an audio-only download there is no video to look for, so video counts as
                 // already found. The same applies to audio for a video-only download. Either way,
                 // one match is enough to finish.
-                bool IsFoundedVideo = (item.DownloadType == EDownloadType.Audio);
-                bool IsFoundedAudio = (item.DownloadType == EDownloadType.Video);
+                bool isVideoFound = (item.DownloadType == EDownloadType.Audio);
+                bool isAudioFound = (item.DownloadType == EDownloadType.Video);
 
 
                 if ((item.SelectedStream_Video != null || item.SelectedStream_Audio != null) && videoInfoData.Streams != null)
@@ -154,7 +154,7 @@ namespace DrariRex.Services
                                 "RALVORIA_Refresh_SelectedItem_URL_YTDL {VideoWebPageURL} Founded Video, OldStream: {@OldStream}, NewStream: {@NewStream}",
                                 item.YouTubeVideoInfo.VideoWebPageURL, item.SelectedStream_Video, info);
                             item.SelectedStream_Video = info;
-                            IsFoundedVideo = true;
+                            isVideoFound = true;
                         }
                         if (item.SelectedStream_Audio != null && item.SelectedStream_Audio == info)
                         {
@@ -165,12 +165,12 @@ namespace DrariRex.Services
                                 "RALVORIA_Refresh_SelectedItem_URL_YTDL {VideoWebPageURL} Founded Audio, OldStream: {@OldStream}, NewStream: {@NewStream}",
                                 item.YouTubeVideoInfo.VideoWebPageURL, item.SelectedStream_Audio, info);
                             item.SelectedStream_Audio = info;
-                            IsFoundedAudio = true;
+                            isAudioFound = true;
                         }
 
                         // Return as soon as every needed kind has a match, leaving the remaining
                         // streams unchecked.
-                        if (IsFoundedVideo && IsFoundedAudio)  //jak mój format jest dostępny to wyjdź
+                        if (isVideoFound && isAudioFound)  //jak mój format jest dostępny to wyjdź
                         {
                             return true;
                         }
@@ -178,26 +178,26 @@ namespace DrariRex.Services
                 }
 
                 // Szukam po jakości streamów w poszukiwaniu odświeżonego URL
-                if (!IsFoundedVideo || !IsFoundedAudio)
+                if (!isVideoFound || !isAudioFound)
                 {
                     // Bit 1 marks a video stream that is still missing and bit 2 an audio stream
                     // that is still missing. If neither was found, the value is 3; if only audio
                     // is missing, it is 2.
-                    int isVideoFound = IsFoundedVideo ? 0b00000000 : 0b00000001;
-                    isVideoFound += IsFoundedAudio ? 0b00000000 : 0b00000010;
+                    int missingFormats = isVideoFound ? 0b00000000 : 0b00000001;
+                    missingFormats += isAudioFound ? 0b00000000 : 0b00000010;
 
                     // FindFormats is asked only for the kinds not yet matched. Success is judged
                     // by its result equalling the missing-bits mask, so it must report found kinds
                     // with the same bit layout.
-                    int isSelectedFormatFounded1 = item.FindFormats(output, !IsFoundedVideo, !IsFoundedAudio);
+                    int foundFormats = item.FindFormats(output, !isVideoFound, !isAudioFound);
 
-                    if (isVideoFound == isSelectedFormatFounded1)
+                    if (missingFormats == foundFormats)
                     {
                         return true;
                     }
                 }
 
-                if (IsFoundedVideo && IsFoundedAudio)
+                if (isVideoFound && isAudioFound)
                 {
                     return true;
                 }

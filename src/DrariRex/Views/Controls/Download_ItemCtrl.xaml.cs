@@ -109,12 +109,12 @@ namespace DrariRex.Views.Controls
         {
             try
             {
-                string filePath = Path.GetDirectoryName(item.FileDest);
+                string directoryPath = Path.GetDirectoryName(item.FileDest);
                 // UseShellExecute lets the shell pick the handler for a folder path; without it
                 // Process.Start would try to run the path as an executable.
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = filePath,
+                    FileName = directoryPath,
                     UseShellExecute = true,
                     Verb = "open"
                 };
