@@ -336,9 +336,7 @@ namespace DrariRex.ModelView
             try
             {
                 string fullPath = Path.GetFullPath(DestinationDir);
-                bool exists = Directory.Exists(fullPath);
-
-                IsDestinationDirValid = exists;
+                IsDestinationDirValid = Directory.Exists(fullPath);
             }
             catch (Exception)
             {
@@ -923,8 +921,7 @@ namespace DrariRex.ModelView
                         matchFilter = "";
                     }
                     // Construct the search string
-                    ESearchEngines selectedSearchEngine = SelectedSearchEngine;
-                    string searchEngine = selectedSearchEngine.ToString();
+                    string searchEngine = SelectedSearchEngine.ToString();
                     // Keep the search text inside its quoted argument
                     string searchText = (SourceUrl ?? "").Replace("\"", "").Replace("\\", "");
                     // The engine name and the fixed count 100 form one quoted argument, e.g.

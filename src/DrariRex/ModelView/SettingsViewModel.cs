@@ -30,10 +30,10 @@ namespace DrariRex.ModelView
         /// Lists every value of the enum for the combo boxes; the order follows the enum
         /// declaration, so reordering the enum reorders the choices shown.
         /// </summary>
-        public List<EDownloadVideoQuality> VideoQualities { get; } = ((EDownloadVideoQuality[])Enum.GetValues(typeof(EDownloadVideoQuality))).Cast<EDownloadVideoQuality>().ToList();
-        public List<EDownloadAudioQuality> AudioQualities { get; } = ((EDownloadAudioQuality[])Enum.GetValues(typeof(EDownloadAudioQuality))).Cast<EDownloadAudioQuality>().ToList();
-        public List<EDownloadFileFormat_Video> FileFormats_Video { get; } = ((EDownloadFileFormat_Video[])Enum.GetValues(typeof(EDownloadFileFormat_Video))).Cast<EDownloadFileFormat_Video>().ToList();
-        public List<EDownloadFileFormat_Audio> FileFormats_Audio { get; } = ((EDownloadFileFormat_Audio[])Enum.GetValues(typeof(EDownloadFileFormat_Audio))).Cast<EDownloadFileFormat_Audio>().ToList();
+        public List<EDownloadVideoQuality> VideoQualities { get; } = Enum.GetValues(typeof(EDownloadVideoQuality)).Cast<EDownloadVideoQuality>().ToList();
+        public List<EDownloadAudioQuality> AudioQualities { get; } = Enum.GetValues(typeof(EDownloadAudioQuality)).Cast<EDownloadAudioQuality>().ToList();
+        public List<EDownloadFileFormat_Video> FileFormats_Video { get; } = Enum.GetValues(typeof(EDownloadFileFormat_Video)).Cast<EDownloadFileFormat_Video>().ToList();
+        public List<EDownloadFileFormat_Audio> FileFormats_Audio { get; } = Enum.GetValues(typeof(EDownloadFileFormat_Audio)).Cast<EDownloadFileFormat_Audio>().ToList();
 
         public SettingsViewModel()
         {

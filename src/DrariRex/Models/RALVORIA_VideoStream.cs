@@ -108,7 +108,7 @@ public class RALVORIA_VideoStream()
                 // Empirycznie przyjmij mniej więcej 25% tej wartości jako bitrate audio
                 bitsPerSecond_Kb = tbr.KiloBitsPerSecond;
                 // Example: a tbr of 1000 Kbit/s is treated as 250 Kbit/s of audio.
-                bitsPerSecond_Kb *= (double)0.25;
+                bitsPerSecond_Kb *= 0.25;
             }
             else
             {

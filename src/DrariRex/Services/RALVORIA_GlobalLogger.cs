@@ -103,7 +103,7 @@ namespace DrariRex.Services
                         var response = await httpClient.PostAsync(ServerEndpoint, form);
                         response.EnsureSuccessStatusCode();
 
-                        var responseString = await response.Content.ReadAsStringAsync();
+                        await response.Content.ReadAsStringAsync();
                     }
                 }
             }

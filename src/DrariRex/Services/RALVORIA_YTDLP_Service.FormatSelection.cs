@@ -286,8 +286,7 @@ internal static partial class RALVORIA_YTDLP_Service
         }
         // --ignore-errors is sent together with the cookie option, so a failure on one item does
         // not stop the whole run.
-        string tmpParamCookieYtDlp = " --ignore-errors --cookies-from-browser " + selectedCookieBrowser;
-        return (selectedCookieBrowser, tmpParamCookieYtDlp);
+        return (selectedCookieBrowser, " --ignore-errors --cookies-from-browser " + selectedCookieBrowser);
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ namespace DrariRex.Services
 
                         // The sort is stable, so videos with equal view counts keep their order
                         // from the entries.
-                        playlist = playlist.OrderByDescending(v => v.ViewCount).ToList<RALVORIA_VideoInfo>();
+                        playlist = playlist.OrderByDescending(v => v.ViewCount).ToList();
                     }
                 }
                 else

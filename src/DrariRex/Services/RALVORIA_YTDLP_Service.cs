@@ -37,9 +37,7 @@ namespace DrariRex.Services {
             // reported as failing can be replaced by the next call to Get_YtDlp_ParamCookie.
             while (repeat++ < 3) {
                 try {
-                    var cookies = Get_YtDlp_ParamCookie();
-                    cookies_browser = cookies.Item1;
-                    cookies_param = cookies.Item2;
+                    (cookies_browser, cookies_param) = Get_YtDlp_ParamCookie();
 
                     RALVORIA_GlobalLogger.Logger.Debug("[ID:{ExecutionId}] Attempt {Attempt}, using browser: {Browser}",
                         executionId, repeat, cookies_browser ?? "none");

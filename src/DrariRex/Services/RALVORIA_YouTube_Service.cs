@@ -50,15 +50,12 @@ namespace DrariRex.Services
 
             var results = new List<RALVORIA_VideoInfo?>();
 
-            CancellationTokenSource cts = new CancellationTokenSource();
-            CancellationToken cancellationToken = cts.Token;
-
             // For each search results -> get video info object
             foreach (var result in response.Items)
             {
                 // The manifest and metadata for each result are fetched one after another, so one
                 // search costs up to maxResults sequential round trips per video.
-                RALVORIA_VideoInfo? videoInfo = await Get_VideoInfo_YTExplode(result.Id.VideoId, cancellationToken);
+                RALVORIA_VideoInfo? videoInfo = await Get_VideoInfo_YTExplode(result.Id.VideoId, CancellationToken.None);
 
                 //null control
                 if (videoInfo != null)
