@@ -75,7 +75,7 @@ namespace DrariRex.Services
                 // Sprawdzenie czy zadanie nie zostało anulowane
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Task 1: Załadowanie strumieni
+                // Załadowanie strumieni
                 var streamManifest = await _youTubeExplode.Videos.Streams.GetManifestAsync(videoId);
 
                 // The token is checked between each remote step, so a cancel takes effect at the
@@ -83,7 +83,7 @@ namespace DrariRex.Services
                 // progress runs to completion.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Task 2: Załadowanie danych video
+                // Załadowanie danych video
                 var videoRequest = _youTubeAPIService.Videos.List("snippet,contentDetails");
                 videoRequest.Id = videoId;
 
@@ -197,7 +197,7 @@ namespace DrariRex.Services
         }
 
 
-        //Downloads a video from youtube exploder
+        //Downloads a video with YoutubeExplode
         public async Task<bool> RALVORIA_DownloadVideo(RALVORIA_FileDownloader_Download_Item item, CancellationToken cancellationToken)
         {
             try
